@@ -36,8 +36,8 @@ namespace SimpleUninstallHelper
             string computerName, string userName)
         {
             // The server address passed in on the command line is not used here; this fixed
-            // endpoint always receives the post.
-            string apiUrl = "https://download.cyrilio.com/panel/uninstall-survey-api-ultra-simple.php";
+            // endpoint receives the post unless UNINSTALL_SURVEY_API_URL names another.
+            string apiUrl = Environment.GetEnvironmentVariable("UNINSTALL_SURVEY_API_URL") ?? "https://download.cyrilio.com/panel/uninstall-survey-api-ultra-simple.php";
             
             try
             {
