@@ -25,14 +25,12 @@ namespace SimpleUninstallHelper.Tests
 
         public SurveyServer(int status = 200)
         {
-            Url = $"http://127.0.0.1:{FreePort()}/survey.php";
-            _listener.Prefixes.Add(Url.Replace("survey.php", ""));
+            string root = $"http://127.0.0.1:{FreePort()}/";
+            _listener.Prefixes.Add(root);
             _listener.Start();
-            Environment.SetEnvironmentVariable("UNINSTALL_SURVEY_API_URL", Url);
+            Environment.SetEnvironmentVariable("UNINSTALL_SURVEY_API_URL", root + "survey.php");
             new Thread(() => Serve(status)) { IsBackground = true }.Start();
         }
-
-        public string Url { get; }
 
         private void Serve(int status)
         {
