@@ -26,8 +26,6 @@ namespace SimpleUninstallHelper
             "Diğer"
         };
 
-        // Kept only: the API posts to its own endpoint.
-        private readonly string _apiUrl;
         private readonly string _computerName;
         private readonly string _userName;
 
@@ -37,9 +35,9 @@ namespace SimpleUninstallHelper
         private readonly Button _submitButton;
         private readonly Button _cancelButton;
 
+        // apiUrl is not used: the API posts to its own endpoint.
         public UninstallSurveyForm(string apiUrl, string computerName, string userName)
         {
-            _apiUrl = apiUrl;
             _computerName = computerName;
             _userName = userName;
 
